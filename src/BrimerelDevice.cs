@@ -409,7 +409,7 @@ namespace Brimerel.MIP.Reader.Simulator
 
       for (int i = 0; i < item.Length; )
       {
-        int interruptionIndex = item.IndexOf( AbortCommand, i );
+        int interruptionIndex = item.IndexOf( AbortCommand, i, StringComparison.Ordinal );
 
         if (interruptionIndex < 0)
           break;
@@ -593,7 +593,7 @@ namespace Brimerel.MIP.Reader.Simulator
     /// </summary>
     protected virtual bool ParseNextToken (string buffer, out CommandToken token)
     {
-      if (buffer.StartsWith( AbortCommand ))
+      if (buffer.StartsWith( AbortCommand, StringComparison.Ordinal ))
       {
         token = CreateCommandToken( buffer, 0, AbortCommand.Length, TokenType.Special, AbortTokenName );
         return true;
@@ -603,7 +603,7 @@ namespace Brimerel.MIP.Reader.Simulator
 
       if (eolIndex >= 0)
       {
-        int abortIndex = buffer.IndexOf( AbortCommand, 0, eolIndex );
+        int abortIndex = buffer.IndexOf( AbortCommand, 0, eolIndex, StringComparison.Ordinal );
 
         if (abortIndex >= 0 && abortIndex < eolIndex)
           token = CreateCommandToken( buffer, 0, abortIndex, TokenType.PartialInterrupted, null );
@@ -613,7 +613,7 @@ namespace Brimerel.MIP.Reader.Simulator
       }
 
       {
-        var abortIndex = buffer.IndexOf( AbortCommand );
+        var abortIndex = buffer.IndexOf( AbortCommand, StringComparison.Ordinal );
         if (abortIndex >= 0)
         {
           token = CreateCommandToken(buffer, 0, abortIndex, TokenType.PartialInterrupted, null);

@@ -14,5 +14,5 @@ namespace Brimerel.MIP.Reader.Simulator.Support
     /// <param name="context">Parent context.</param>
     /// <param name="args">Arguments.</param>
     /// <returns>Work status enumerable.</returns>
-    public delegate IEnumerable<WorkStatus> TaskCreator<in TArgs>(WorkState<TArgs> state, object context, object args);
+    public delegate IEnumerable<WorkStatus> TaskCreator<TArgs>(WorkState<TArgs> state, object context, object args);
 }

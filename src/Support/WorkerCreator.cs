@@ -12,5 +12,5 @@ namespace Brimerel.MIP.Reader.Simulator.Support
     /// <typeparam name="TArgs">Arguments type.</typeparam>
     /// <param name="state">Work state.</param>
     /// <returns>Work status enumerable.</returns>
-    public delegate IEnumerable<WorkStatus> WorkerCreator<in TArgs>(WorkState<TArgs> state);
+    public delegate IEnumerable<WorkStatus> WorkerCreator<TArgs>(WorkState<TArgs> state);
 }
