@@ -121,8 +121,8 @@ namespace Brimerel.MIP.Reader.Simulator.Example
         /// <returns>True when sent</returns>
         bool ISimulator.Abort()
         {
-            // Aborting writes the ABO command text on the same channel as ordinary commands rather
-            // than using a separate signal.
+            // Aborting writes the device's abort character on the same channel as ordinary commands
+            // rather than using a separate signal.
             WriteDeviceData(AbortCommand);
             return true;
         }
@@ -257,7 +257,7 @@ namespace Brimerel.MIP.Reader.Simulator.Example
         /// <summary>
         /// Abort command.
         /// </summary>
-        private static readonly string AbortCommand = "ABO";
+        private static readonly string AbortCommand = BrimerelDevice.AbortCommand;
 
         #region Fields
 

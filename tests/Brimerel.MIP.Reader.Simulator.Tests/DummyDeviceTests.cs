@@ -1,0 +1,115 @@
+namespace Brimerel.MIP.Reader.Simulator.Tests
+{
+    using System;
+    using System.Diagnostics;
+    using System.Threading;
+
+    using Brimerel.MIP.Reader.Simulator.Example;
+
+    using Xunit;
+
+    public class DummyDeviceTests
+    {
+        private const string VerAnswer = "VER\r\nVER DummySimulator 1.0 SN1\r\nVER END 0\r\n";
+
+        [Fact]
+        public void VerIdentifiesTheDevice()
+        {
+            Assert.Equal(VerAnswer, Send(StartDevice(), "VER\r\n"));
+        }
+
+        [Fact]
+        public void BeforeVerCommandsAreAnsweredWithNothing()
+        {
+            var device = StartDevice();
+
+            Assert.Equal(string.Empty, Send(device, "EAK\r\nWAI\r\nFOO\r\n"));
+            Assert.Equal(VerAnswer + "EAK\r\nEAK END 0\r\n", Send(device, "VER\r\nEAK\r\n"));
+        }
+
+        [Fact]
+        public void EakAnswersItsEndLine()
+        {
+            var device = StartDevice();
+            Send(device, "VER\r\n");
+
+            Assert.Equal("EAK\r\nEAK END 0\r\n", Send(device, "EAK\r\n"));
+        }
+
+        [Fact]
+        public void QitLeavesRemoteModeUntilVer()
+        {
+            var device = StartDevice();
+            Send(device, "VER\r\n");
+
+            Assert.Equal("QIT\r\nQIT END 0\r\n", Send(device, "QIT\r\n"));
+            Assert.Equal(string.Empty, Send(device, "EAK\r\n"));
+            Assert.Equal(VerAnswer + "EAK\r\nEAK END 0\r\n", Send(device, "VER\r\nEAK\r\n"));
+        }
+
+        [Fact]
+        public void WaiSetsQueriesAndWaitsOnTheTimer()
+        {
+            var device = StartDevice();
+            Send(device, "VER\r\n");
+
+            Assert.Equal("WAI\r\nWAI END 100\r\n", Send(device, "WAI\r\n"));
+            Assert.Equal("WAI\r\nWAI END 2\r\n", Send(device, "WAI x\r\n"));
+            Assert.Equal("WAI\r\nWAI END 0\r\nWAI\r\nWAI 200\r\n", Send(device, "WAI 200\r\nWAI\r\n"));
+            Assert.Equal("WAI END 0\r\n", PumpUntil(device, "WAI END 0\r\n"));
+        }
+
+        [Fact]
+        public void AnyOtherCommandCompletesAndABlankLineIsIgnored()
+        {
+            var device = StartDevice();
+            Send(device, "VER\r\n");
+
+            Assert.Equal("FOO\r\nFOO END 0\r\n", Send(device, "FOO bar\r\n"));
+            Assert.Equal(string.Empty, Send(device, "\r\n"));
+        }
+
+        [Fact]
+        public void PeriodicAlertComesAfterThreeSecondsInRemoteMode()
+        {
+            var device = StartDevice();
+            Send(device, "VER\r\nWAI 2000\r\nWAI\r\n");
+
+            // The 2 s timer runs out before the first alert is due.
+            Assert.Equal("WAI END 0\r\nPAL\r\n", PumpUntil(device, "PAL\r\n"));
+        }
+
+        private static DummyDevice StartDevice()
+        {
+            var device = new DummyDevice(1) { SerialNumber = "SN1" };
+            device.Start();
+            return device;
+        }
+
+        private static string Send(DummyDevice device, string input)
+        {
+            device.WriteData(input);
+            device.Execute(CancellationToken.None);
+            return device.ReadData();
+        }
+
+        /// <summary>
+        /// Services the device, as the interval simulator does, until its output holds the expected
+        /// text or a generous timeout has passed; returns all output read.
+        /// </summary>
+        private static string PumpUntil(DummyDevice device, string expected)
+        {
+            var output = string.Empty;
+            var watch = Stopwatch.StartNew();
+
+            while (!output.Contains(expected) && watch.Elapsed < TimeSpan.FromSeconds(30))
+            {
+                Thread.Sleep(10);
+                device.Execute(CancellationToken.None);
+                output += device.ReadData();
+            }
+
+            return output;
+        }
+    }
+}
