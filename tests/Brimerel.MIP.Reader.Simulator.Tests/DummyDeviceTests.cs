@@ -1,12 +1,10 @@
 namespace Brimerel.MIP.Reader.Simulator.Tests
 {
-    using System;
-    using System.Diagnostics;
-    using System.Threading;
-
     using Brimerel.MIP.Reader.Simulator.Example;
 
     using Xunit;
+
+    using static DeviceDriver;
 
     public class DummyDeviceTests
     {
@@ -84,32 +82,6 @@ namespace Brimerel.MIP.Reader.Simulator.Tests
             var device = new DummyDevice(1) { SerialNumber = "SN1" };
             device.Start();
             return device;
-        }
-
-        private static string Send(DummyDevice device, string input)
-        {
-            device.WriteData(input);
-            device.Execute(CancellationToken.None);
-            return device.ReadData();
-        }
-
-        /// <summary>
-        /// Services the device, as the interval simulator does, until its output holds the expected
-        /// text or a generous timeout has passed; returns all output read.
-        /// </summary>
-        private static string PumpUntil(DummyDevice device, string expected)
-        {
-            var output = string.Empty;
-            var watch = Stopwatch.StartNew();
-
-            while (!output.Contains(expected) && watch.Elapsed < TimeSpan.FromSeconds(30))
-            {
-                Thread.Sleep(10);
-                device.Execute(CancellationToken.None);
-                output += device.ReadData();
-            }
-
-            return output;
         }
     }
 }
