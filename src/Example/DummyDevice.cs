@@ -28,9 +28,10 @@ namespace Brimerel.MIP.Reader.Simulator.Example
         /// <returns>True when remote control mode is required</returns>
         private static bool IsRemoteControlModeRequired(CommandToken token, CommandInfo commandInfo)
         {
-            // Only VER is exempt from the remote-mode check, so a null commandInfo counts as
-            // needing remote mode. The token is not consulted.
-            if (commandInfo != null && string.Equals(commandInfo.CommandName, "VER", StringComparison.InvariantCultureIgnoreCase))
+            // VER and the abort token are exempt from the remote-mode check; any other null
+            // commandInfo counts as needing remote mode. The abort must run so that it clears the
+            // pending abort count.
+            if (IsAbortCommand(token) || (commandInfo != null && string.Equals(commandInfo.CommandName, "VER", StringComparison.InvariantCultureIgnoreCase)))
             {
                 return false;
             }
@@ -186,8 +187,8 @@ namespace Brimerel.MIP.Reader.Simulator.Example
                 // when new command check if in remote mode
                 if (!this._remoteControlMode && IsRemoteControlModeRequired(token, commandInfo))
                 {
-                    // Cancelling here stops every command except VER while in local mode, so VER
-                    // is the only way into remote mode.
+                    // Cancelling here stops every command except VER and the abort while in local
+                    // mode, so VER is the only way into remote mode.
                     cancellationToken.Cancel = true;
                 }
             }

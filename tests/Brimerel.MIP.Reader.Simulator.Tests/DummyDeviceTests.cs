@@ -22,7 +22,9 @@ namespace Brimerel.MIP.Reader.Simulator.Tests
             var device = StartDevice();
 
             Assert.Equal(string.Empty, Send(device, "EAK\r\nWAI\r\nFOO\r\n"));
-            Assert.Equal(VerAnswer + "EAK\r\nEAK END 0\r\n", Send(device, "VER\r\nEAK\r\n"));
+            // An abort is still answered in local mode, and VER after it is not cancelled.
+            Assert.Equal("ABO\r\nABO END 0\r\n" + VerAnswer, Send(device, "\u001bVER\r\n"));
+            Assert.Equal("EAK\r\nEAK END 0\r\n", Send(device, "EAK\r\n"));
         }
 
         [Fact]
