@@ -469,7 +469,7 @@ namespace Brimerel.MIP.Reader.Simulator
       int commandCount = 0;
       int maxCommandsPerService = MaxCommandsPerService;
       DeviceState deviceState = _deviceState;
-      DateTime serviceTime = DateTime.Now;
+      DateTime serviceTime = DateTime.UtcNow;
 
       deviceState.ServiceTime = serviceTime;
 
@@ -988,12 +988,9 @@ namespace Brimerel.MIP.Reader.Simulator
       _timers[index] = new TimerInfo();
     }
 
-    /// <summary>
-    /// Only the upper bound is checked, so a negative index counts as valid here.
-    /// </summary>
     protected bool IsValidTimer (int index)
     {
-      if (index < _timers.Length)
+      if (index >= 0 && index < _timers.Length)
         return true;
       else
         return false;

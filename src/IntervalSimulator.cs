@@ -38,8 +38,8 @@ namespace Brimerel.MIP.Reader.Simulator
         }
 
         /// <summary>
-        /// Loops until Execute returns false or cancellation is requested; a false result ends
-        /// servicing with a normal shutdown.
+        /// Loops until Execute returns false or throws, or cancellation is requested; a false result
+        /// ends servicing with a normal shutdown.
         /// </summary>
         protected override bool ServiceDevice(ISimulatorDevice device, CancellationToken cancellationToken)
         {
@@ -63,7 +63,9 @@ namespace Brimerel.MIP.Reader.Simulator
                 }
                 catch (Exception)
                 {
-                    // NOP
+                    // Any other device error ends servicing; the service thread reports it as an
+                    // abnormal shutdown.
+                    throw;
                 }
 
                 // Step 1: Suspend

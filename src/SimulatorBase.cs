@@ -107,11 +107,14 @@ namespace Brimerel.MIP.Reader.Simulator
         }
 
         /// <summary>
-        /// Each call replaces the device, token source and task without disposing the previous
-        /// ones.
+        /// Each call replaces the device, token source and task; the previous device and token
+        /// source are disposed.
         /// </summary>
         public void Initialize()
         {
+            _device?.Dispose();
+            _cancellationTokenSource?.Dispose();
+
             _device = CreateNewSimulatorDevice();
 
             var tokenSource = new CancellationTokenSource();

@@ -100,7 +100,7 @@ namespace Brimerel.MIP.Reader.Simulator
         {
             InitializeDevice(DeviceType);
             LoadConfiguration();
-            ResetDevice(DateTime.Now);
+            ResetDevice(DateTime.UtcNow);
             StartDevice();
         }
 

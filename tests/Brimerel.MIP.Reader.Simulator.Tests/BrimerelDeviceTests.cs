@@ -65,6 +65,20 @@ namespace Brimerel.MIP.Reader.Simulator.Tests
 
             Assert.Equal("TIM\r\n", Send(device, "TIM 200 400\r\n"));
             Assert.Equal("TIM late\r\nTIM END 0\r\n", PumpUntil(device, "TIM END 0\r\n"));
+
+            // The local wall clock goes back an hour, as when daylight saving time ends.
+            var zone = Environment.GetEnvironmentVariable("TZ");
+            try
+            {
+                SetTimeZone("Etc/GMT-1");
+                device = StartDevice();
+                SetTimeZone("Etc/GMT");
+                Assert.Equal("FOO\r\nFOO END 0\r\n", Send(device, "FOO\r\n"));
+            }
+            finally
+            {
+                SetTimeZone(zone);
+            }
         }
 
         [Fact]
@@ -103,6 +117,12 @@ namespace Brimerel.MIP.Reader.Simulator.Tests
             Assert.Equal(new DateTime(2000, 1, 1), device.GetClock(when));
             device.SetClock(new DateTime(2024, 5, 6, 7, 8, 9), when);
             Assert.Equal(new DateTime(2024, 5, 6, 7, 8, 14), device.GetClock(when.AddSeconds(5)));
+        }
+
+        private static void SetTimeZone(string zone)
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
         }
 
         private static TestDevice StartDevice(string configurationFilePath = null)
