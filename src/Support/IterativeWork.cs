@@ -158,8 +158,7 @@ namespace Brimerel.MIP.Reader.Simulator.Support
 		/// </summary>
 		private void InitializeWork ()
 		{
-			IEnumerable<WorkStatus> worker	= _workerCreator(_processingState);
-			_worker							= worker.GetEnumerator();
+			_worker	= _workerCreator(_processingState).GetEnumerator();
 		}
 
 

@@ -110,8 +110,7 @@ namespace Brimerel.MIP.Reader.Simulator.Support {
             if (entry != null) {
                 StackItem queue;
                 if (NextItemRecursive(entry, out queue)) {
-                    T nextItem	= queue.CurrentItem.Value;
-                    item		= nextItem;
+                    item	= queue.CurrentItem.Value;
                     return true;
                 }
             }
@@ -128,8 +127,7 @@ namespace Brimerel.MIP.Reader.Simulator.Support {
             StackItem entry	= _currentQueue;
             if (entry != null) {
                 if (NextItem(entry)) {
-                    T nextItem	= entry.CurrentItem.Value;
-                    item		= nextItem;
+                    item	= entry.CurrentItem.Value;
                     return true;
                 }
             }

@@ -32,9 +32,8 @@ namespace Brimerel.MIP.Reader.Simulator.Support {
 		/// Generators created in the same tick get the same seed.
 		/// </summary>
 		protected virtual int GetRandomSeed () {
-			DateTime utcNow	= DateTime.UtcNow;
 			long maxValue	= 2147483648L;
-			return (int) (utcNow.Ticks % maxValue);
+			return (int) (DateTime.UtcNow.Ticks % maxValue);
 		}
 
 
@@ -52,8 +51,7 @@ namespace Brimerel.MIP.Reader.Simulator.Support {
 
 
 		private Random CreateRandom() {
-			int randomSeed	= GetRandomSeed();
-			return new Random(randomSeed);
+			return new Random(GetRandomSeed());
 		}
 	}
 }

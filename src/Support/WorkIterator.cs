@@ -30,16 +30,15 @@ namespace Brimerel.MIP.Reader.Simulator.Support
 		/// </summary>
 		public WorkStatus Next (TArgs args)
 		{
-			IteratorProcessingState processingState	= _processingState;
 			bool loop;
 
 			do {
 				loop					= false;
 
-				IterativeWork<TArgs> workItem	= GetNextWorkItem(processingState);
+				IterativeWork<TArgs> workItem	= GetNextWorkItem(_processingState);
 				if (workItem != null) {
 					WorkStatus status;
-					if (!ProcessWorkItem(processingState, workItem, args, out status)) {
+					if (!ProcessWorkItem(_processingState, workItem, args, out status)) {
 						return status;
 					}
 
@@ -59,8 +58,7 @@ namespace Brimerel.MIP.Reader.Simulator.Support
 		{
 			IteratorProcessingState processingState	= new IteratorProcessingState(handleInProgress);
 
-			RecursiveQueue<IterativeWork<TArgs>> workQueue	= processingState.WorkQueue;
-			workQueue.Enqueue(workItem);
+			processingState.WorkQueue.Enqueue(workItem);
 			processingState.CurrentWorkItem	= null;
 
 			return processingState;
@@ -74,9 +72,8 @@ namespace Brimerel.MIP.Reader.Simulator.Support
 				return workItem;
 			}
 
-			RecursiveQueue<IterativeWork<TArgs>> workQueue	= processingState.WorkQueue;
 			IterativeWork<TArgs> nextItem;
-			if(workQueue.TryDequeue(out nextItem)) {
+			if(processingState.WorkQueue.TryDequeue(out nextItem)) {
 				processingState.CurrentWorkItem	= nextItem;
 				return nextItem;
 			}

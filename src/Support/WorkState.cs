@@ -86,9 +86,8 @@ namespace Brimerel.MIP.Reader.Simulator.Support
 		/// </summary>
 		private static IterativeWork<TArgs> CreateIterativeTask(TaskCreator<TArgs> creator, object context, object args)
 		{
-			WorkerCreator<TArgs> worker					= CreateIterativeTaskWorker;
 			IterativeTaskItem<TArgs> taskItem		= new IterativeTaskItem<TArgs>(creator, context, args);
-			return CreateIterativeWork(worker, taskItem);
+			return CreateIterativeWork(CreateIterativeTaskWorker, taskItem);
 		}
 
 
