@@ -227,9 +227,7 @@ namespace Brimerel.MIP.Reader.Simulator
         /// </summary>
         protected bool SaveConfiguration()
         {
-            var oldHasDirtyState = HasDirtyState;
-
-            if (oldHasDirtyState)
+            if (HasDirtyState)
             {
                 var path = ConfigurationFilePath;
 
@@ -249,10 +247,10 @@ namespace Brimerel.MIP.Reader.Simulator
             try
             {
                 // Any open or parse error is turned into a false result instead of an exception.
-                using (var ccfFile = GetConfigurationFile(path))
+                using (var configurationFile = GetConfigurationFile(path))
                 {
-                    success = LoadNonVolatileState(ccfFile);
-                    ccfFile.Close();
+                    success = LoadNonVolatileState(configurationFile);
+                    configurationFile.Close();
                 }
             }
             catch (Exception)
@@ -273,11 +271,11 @@ namespace Brimerel.MIP.Reader.Simulator
 
             try
             {
-                using (var ccfFile = CreateConfigurationFile(path))
+                using (var configurationFile = CreateConfigurationFile(path))
                 {
-                    success = SaveNonVolatileState(ccfFile);
-                    ccfFile.Flush();
-                    ccfFile.Close();
+                    success = SaveNonVolatileState(configurationFile);
+                    configurationFile.Flush();
+                    configurationFile.Close();
                 }
             }
             catch (Exception)
@@ -294,12 +292,12 @@ namespace Brimerel.MIP.Reader.Simulator
 
             try
             {
-                using (var ccfFile = GetDefaultConfiguration())
+                using (var configurationFile = GetDefaultConfiguration())
                 {
-                    if (ccfFile != null)
+                    if (configurationFile != null)
                     {
-                        success = LoadNonVolatileState(ccfFile);
-                        ccfFile.Close();
+                        success = LoadNonVolatileState(configurationFile);
+                        configurationFile.Close();
                     }
                     else
                     {
@@ -456,14 +454,14 @@ namespace Brimerel.MIP.Reader.Simulator
         private static bool ReadAllData(Queue<string> queue, out string data)
         {
             var builder = new StringBuilder();
-            string c;
+            string item;
 
-            while (DequeueItem(queue, out c))
+            while (DequeueItem(queue, out item))
             {
-                builder.Append(c);
+                builder.Append(item);
             }
 
-            if ((builder.Length > 0))
+            if (builder.Length > 0)
             {
                 data = builder.ToString();
                 return true;
