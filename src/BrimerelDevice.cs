@@ -109,8 +109,7 @@ namespace Brimerel.MIP.Reader.Simulator
 
     protected static TimeSpan GetTimeSpanFromMilliseconds (int value)
     {
-      const long TICKS_PER_MILLISEC = 10000;
-      return GetTimeSpan( value, TICKS_PER_MILLISEC );
+      return GetTimeSpan( value, TimeSpan.TicksPerMillisecond );
     }
 
     protected static DateTime GetStartTime (DateTime endTime, TimeSpan duration)
@@ -154,10 +153,9 @@ namespace Brimerel.MIP.Reader.Simulator
 
     protected static bool HasElapsed (TimeSpan duration, DateTime since, DateTime when, out DateTime whenElapsed)
     {
-      DateTime elapsedTime = GetEndTime( since, duration );
-      whenElapsed = elapsedTime;
+      whenElapsed = GetEndTime( since, duration );
 
-      if (elapsedTime <= when)
+      if (whenElapsed <= when)
         return true;
       else
         return false;
@@ -823,14 +821,12 @@ namespace Brimerel.MIP.Reader.Simulator
     /// </summary>
     protected bool TryReadCommand (bool allowPartialCommand, out CommandToken token)
     {
-      CommandToken tmpToken;
       string remainder;
       string buffer = _inputBuffer;
 
-      if (TryGetNextToken( buffer, out tmpToken, out remainder ))
+      if (TryGetNextToken( buffer, out token, out remainder ))
       {
         _inputBuffer = remainder;
-        token = tmpToken;
         return true;
       }
 
@@ -838,10 +834,9 @@ namespace Brimerel.MIP.Reader.Simulator
       {
         buffer = _inputBuffer;
 
-        if (TryGetNextToken( buffer, out tmpToken, out remainder ))
+        if (TryGetNextToken( buffer, out token, out remainder ))
         {
           _inputBuffer = remainder;
-          token = tmpToken;
           return true;
         }
       }
@@ -1011,8 +1006,8 @@ namespace Brimerel.MIP.Reader.Simulator
     protected void GetTimerStatus (int index, DateTime when, out bool hasExpired, out TimeSpan remainingDuration, out DateTime expirationTime)
     {
       TimerInfo timer = _timers[index];
-      DateTime expireTime = GetEndTime( timer.StartTime, timer.Duration );
-      TimeSpan remaining = GetDuration( when, expireTime );
+      expirationTime = GetEndTime( timer.StartTime, timer.Duration );
+      TimeSpan remaining = GetDuration( when, expirationTime );
 
       if (remaining >= TimeSpan.Zero)
       {
@@ -1024,8 +1019,6 @@ namespace Brimerel.MIP.Reader.Simulator
         hasExpired = true;
         remainingDuration = TimeSpan.Zero;
       }
-
-      expirationTime = expireTime;
     }
 
     private class DeviceState
@@ -1390,8 +1383,7 @@ namespace Brimerel.MIP.Reader.Simulator
 
       if (item.Length > 0)
       {
-        var newBuffer = _inputBuffer + item;
-        _inputBuffer = newBuffer;
+        _inputBuffer += item;
         return true;
       }
       else
@@ -1402,16 +1394,12 @@ namespace Brimerel.MIP.Reader.Simulator
 
     private bool TryGetNextToken (string buffer, out CommandToken token, out string remainder)
     {
-      CommandToken tmpToken;
-
-      if (ParseNextToken( buffer, out tmpToken ))
+      if (ParseNextToken( buffer, out token ))
       {
-        token = tmpToken;
-
         // Tokens are always prefixes of the buffer, so the remainder is just the text after the
         // token's length.
-        if (tmpToken.Value.Length < buffer.Length)
-          remainder = buffer.Substring( tmpToken.Value.Length );
+        if (token.Value.Length < buffer.Length)
+          remainder = buffer.Substring( token.Value.Length );
         else
           remainder = string.Empty;
 
@@ -1718,11 +1706,8 @@ namespace Brimerel.MIP.Reader.Simulator
     /// </summary>
     private bool HandleCommandStatusCodes (IEnumerable<int> collection, bool overrideStatus, out IEnumerable<int> commandStatus)
     {
-      IEnumerable<int> effectiveCommandStatusCodes;
-
-      if (TryProcessStatusCodes( collection, overrideStatus, out effectiveCommandStatusCodes ))
+      if (TryProcessStatusCodes( collection, overrideStatus, out commandStatus ))
       {
-        commandStatus = effectiveCommandStatusCodes;
         return true;
       }
       else
@@ -1984,7 +1969,6 @@ namespace Brimerel.MIP.Reader.Simulator
     private static IEnumerable<WorkStatus> CreateWaitUntilTask (WorkState<Timeslice> state, object context, object args)
     {
       // Note: context is not used here by design.
-      var processingInfo = (CommandProcessingInfo) context;
       var endTime = (DateTime) args;
 
       // Each blocked step uses the whole remaining slice. The wait ends in a later service call,
