@@ -41,11 +41,7 @@ namespace Brimerel.MIP.Reader.Simulator.Example
 
         #endregion
 
-        #region Public Methods and Operators
-
-        #endregion
-
-        #region Methods
+        #region Constructors
 
         /// <summary>
         /// Constructor for the device
@@ -59,7 +55,7 @@ namespace Brimerel.MIP.Reader.Simulator.Example
 
         #endregion
 
-        #region Methods
+        #region Properties
 
         /// <summary>
         /// Gets the simulator device controller interface.
@@ -68,7 +64,7 @@ namespace Brimerel.MIP.Reader.Simulator.Example
 
         #endregion
 
-        #region Explicit Interface Methods
+        #region Protected Methods
 
         /// <summary>
         /// Serialize the object status to the stream.
@@ -361,7 +357,7 @@ namespace Brimerel.MIP.Reader.Simulator.Example
 
         #endregion
 
-        #region Constants
+        #region Constants and Fields
 
         /// <summary>
         /// TimerIndex of timer to use.

@@ -176,8 +176,7 @@ namespace Brimerel.MIP.Reader.Simulator.Example
         protected override ISimulatorDevice CreateSimulatorDevice(int deviceType)
         {
             // create a Dummy device
-            var device = new DummyDevice(deviceType) { ConfigurationFilePath = this.GetConfigurationFilePath() };
-            return device;
+            return new DummyDevice(deviceType) { ConfigurationFilePath = this.GetConfigurationFilePath() };
         } // CreateSimulatorDevice
 
         /// <summary>
@@ -254,12 +253,12 @@ namespace Brimerel.MIP.Reader.Simulator.Example
             EventHelper.RaiseEvent(this._newResponseInternal, this, args);
         } // OnNewResponse
 
+        #region Fields
+
         /// <summary>
         /// Abort command.
         /// </summary>
         private static readonly string AbortCommand = BrimerelDevice.AbortCommand;
-
-        #region Fields
 
         #endregion
     }
