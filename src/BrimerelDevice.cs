@@ -1569,7 +1569,7 @@ namespace Brimerel.MIP.Reader.Simulator
         return false;
       }
 
-      var separatorIndex = line.IndexOf( ' ' );
+      var separatorIndex = line.IndexOf( SpaceCharacter );
 
       if (separatorIndex >= 0)
       {
@@ -1909,7 +1909,7 @@ namespace Brimerel.MIP.Reader.Simulator
 
     private static string[] ParseCommandArgs (string value)
     {
-      return value.Split( new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries );
+      return value.Split( new char[] { SpaceCharacter }, StringSplitOptions.RemoveEmptyEntries );
     }
 
     private static bool DefaultValidateArguments (string[] args)
@@ -2168,12 +2168,12 @@ namespace Brimerel.MIP.Reader.Simulator
     protected static readonly decimal DefaultAmbientTemperature = 20M;
     protected static readonly TimeSpan DefaultTickInterval = new TimeSpan( 0, 0, 0, 0, 10 );
     protected static readonly DateTime DefaultClockTime = new DateTime( 2000, 1, 1, 0, 0, 0 );
-    protected static readonly char[] NonEndOfLineWhiteSpaceCharacters = new char[] { ' ', '\t' };
-    protected static readonly char[] EndOfLineCharacters = new char[] { '\n', '\r' };
+    protected static readonly char[] NonEndOfLineWhiteSpaceCharacters = new char[] { SpaceCharacter, TabCharacter };
+    protected static readonly char[] EndOfLineCharacters = new char[] { LineFeedCharacter, CarriageReturnCharacter };
     protected static readonly string ListItemSeparator = " ";
     protected static readonly string AbortTokenName = "ABO";
 
-    private static readonly string DefaultNewLine = new string( new char[] { '\r', '\n' } );
+    private static readonly string DefaultNewLine = new string( new char[] { CarriageReturnCharacter, LineFeedCharacter } );
 
     protected const int UnspecifiedStatus = -1;
     protected const int NoError = 0;
