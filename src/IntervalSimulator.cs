@@ -48,24 +48,11 @@ namespace Brimerel.MIP.Reader.Simulator
                 // Step 0: Service the device
                 cancellationToken.ThrowIfCancellationRequested();
 
-                try
+                // Exceptions, cancellation included, propagate to the service thread, which tells a
+                // stop from a device error.
+                if (!device.Execute(cancellationToken))
                 {
-                    if (!device.Execute(cancellationToken))
-                    {
-                        break;
-                    }
-                }
-                catch (OperationCanceledException)
-                {
-                    // Cancellation must propagate so the service thread treats it as a stop, not
-                    // as a device error.
-                    throw;
-                }
-                catch (Exception)
-                {
-                    // Any other device error ends servicing; the service thread reports it as an
-                    // abnormal shutdown.
-                    throw;
+                    break;
                 }
 
                 // Step 1: Suspend
